@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Collections;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.InfoPath.SemiTrust;
+using Application = Microsoft.Office.Interop.InfoPath.SemiTrust.Application;
 
 namespace UnparsedMessage
 {
