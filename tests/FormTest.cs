@@ -71,11 +71,13 @@ namespace Tests
                 .Select(h => h.Element("Operation").Value + "/" + h.Element("Role").Value + "/" + h.Element("IsAccept").Value).ToArray();
         }
 
-        /// <summary>Writes an orchestration record into history.xml, as the repair orchestration does.</summary>
-        protected void AddOrchestrationRecord(string correlationId, string operation, string description)
+        /// <summary>Starts history.xml with one record, as an earlier submit or the repair
+        /// orchestration (an MRSRABORT record with its reason) writes it.</summary>
+        protected void WriteHistory(string correlationId, string operation, string description, bool orchestration)
         {
             Write("history.xml", "<History><HistoryDetail><ID>1</ID><CorrelationID>" + correlationId + "</CorrelationID><Description>" + description
-                + "</Description><Operation>" + operation + "</Operation><Role>System</Role><IsAccept>false</IsAccept><IsOrchestrationOp>true</IsOrchestrationOp></HistoryDetail></History>");
+                + "</Description><Operation>" + operation + "</Operation><Role>System</Role><IsAccept>false</IsAccept><IssuedTo>Ann</IssuedTo><IsOrchestrationOp>"
+                + orchestration.ToString().ToLower() + "</IsOrchestrationOp></HistoryDetail></History>");
         }
 
         protected FormHost OpenMT992(string uri)

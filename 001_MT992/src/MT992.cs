@@ -267,13 +267,12 @@ namespace MT992
             // Each earlier Submit record raises loopbackIteration, which getFileName adds to the
             // file name, so later submissions do not reuse an earlier name. An orchestration
             // MRSRABORT record turns on the abort path, and when there are several, the last one's
-            // description is kept.
+            // description is kept. The count starts again at each submit attempt.
+            this.loopbackIteration = 0;
             foreach(HistoryDetail historyDetail in historyList)
             {
                 if (historyDetail.Operation == HistoryOperation.Submit)
                 {
-                    // The counter is never reset, so each submit attempt in one session adds the
-                    // history count again.
                     this.loopbackIteration++;
                 }
                 if (historyDetail.Operation == HistoryOperation.MrsrAbort

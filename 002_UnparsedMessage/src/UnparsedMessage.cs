@@ -782,7 +782,7 @@ namespace UnparsedMessage
         }
 
         /// <summary>
-        /// Int32.Parse and Boolean.Parse throw on a missing or malformed ID or IsAccept value.
+        /// Int32.Parse and Boolean.Parse throw on a missing or malformed ID or flag value.
         /// submitMessage catches that and reports it as a web service error.
         /// </summary>
         public ArrayList GetHistoryList()
@@ -799,9 +799,15 @@ namespace UnparsedMessage
                     resultEntry.ID = Int32.Parse(n.selectSingleNode("my:ID").text);
                     resultEntry.IsAccept = Boolean.Parse(n.selectSingleNode("my:IsAccept").text);
                     resultEntry.IssuedBy = n.selectSingleNode("my:IssuedBy").text;
-                    resultEntry.IssuedBy = n.selectSingleNode("my:IssuedBy").text;
+                    IXMLDOMNode issuedToNode = n.selectSingleNode("my:IssuedTo");
+                    if (issuedToNode != null)
+                    {
+                        resultEntry.IssuedTo = issuedToNode.text;
+                    }
                     resultEntry.Operation = n.selectSingleNode("my:Operation").text;
                     resultEntry.Role = n.selectSingleNode("my:Role").text;
+                    resultEntry.IsError = Boolean.Parse(n.selectSingleNode("my:IsError").text);
+                    resultEntry.IsOrchestrationOp = Boolean.Parse(n.selectSingleNode("my:IsOrchestrationOp").text);
                     resultEntry.TimeGenerated = n.selectSingleNode("my:TimeGenerated").text;
                     resultEntry.UserName = n.selectSingleNode("my:UserName").text;
                     resultEntry.Comments = n.selectSingleNode("my:Comments").text;
