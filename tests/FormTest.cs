@@ -34,10 +34,7 @@ namespace Tests
 
         protected FormTest()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            port = FreePort();
             string source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site");
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
@@ -45,6 +42,15 @@ namespace Tests
             }
             site = new MrsrService.Site(Folder, port);
             site.Start();
+        }
+
+        protected static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         protected string Uri(string path)

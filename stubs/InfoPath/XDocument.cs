@@ -252,6 +252,8 @@ namespace Microsoft.Office.Interop.InfoPath.SemiTrust
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(operation.DocumentElement.GetAttribute("serviceUrl"));
             request.Method = "POST";
+            request.ServicePoint.Expect100Continue = false;
+            request.ServicePoint.UseNagleAlgorithm = false;
             request.ContentType = "text/xml; charset=utf-8";
             request.Headers.Add("SOAPAction", "\"" + operation.DocumentElement.GetAttribute("soapAction") + "\"");
             byte[] bytes = Encoding.UTF8.GetBytes(body);

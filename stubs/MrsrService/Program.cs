@@ -46,23 +46,22 @@ namespace MrsrService
         public void Start()
         {
             listener.Start();
-            new Thread(() =>
+            listener.BeginGetContext(Accept, null);
+        }
+
+        private void Accept(IAsyncResult result)
+        {
+            HttpListenerContext context;
+            try
             {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        HttpListenerContext context = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
-                    }
-                    catch (HttpListenerException)
-                    {
-                    }
-                    catch (ObjectDisposedException)
-                    {
-                    }
-                }
-            }) { IsBackground = true }.Start();
+                context = listener.EndGetContext(result);
+            }
+            catch (Exception)
+            {
+                return;
+            }
+            listener.BeginGetContext(Accept, null);
+            Handle(context);
         }
 
         public void Stop()
