@@ -153,6 +153,7 @@ namespace MrsrService
                     string message = FilePath(new Uri(parameter("messagePath")).AbsolutePath);
                     if (!File.Exists(message)) return "The message " + parameter("messagePath") + " does not exist.";
                     File.Delete(message);
+                    File.Delete(message + ".checkout");
                     return string.Empty;
                 case "SubmitMessage":
                     string submitted = Path.Combine(folder, "submitted", Path.GetFileName(parameter("messageFileName")));
