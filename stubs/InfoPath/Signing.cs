@@ -8,18 +8,22 @@ namespace Microsoft.Office.Interop.InfoPath.SemiTrust
     using System.Security.Cryptography.Xml;
     using System.Xml;
 
-    public class SignedDataBlocksCollection
+    public class IndexedCollection<T>
     {
-        private readonly List<SignedDataBlock> blocks = new List<SignedDataBlock>();
+        private readonly List<T> items = new List<T>();
 
-        internal void Add(SignedDataBlock block)
+        internal void Add(T item)
         {
-            blocks.Add(block);
+            items.Add(item);
         }
 
-        public int Count { get { return blocks.Count; } }
+        public int Count { get { return items.Count; } }
 
-        public SignedDataBlock this[int index] { get { return blocks[index]; } }
+        public T this[int index] { get { return items[index]; } }
+    }
+
+    public class SignedDataBlocksCollection : IndexedCollection<SignedDataBlock>
+    {
     }
 
     public class SignedDataBlock
@@ -91,18 +95,8 @@ namespace Microsoft.Office.Interop.InfoPath.SemiTrust
         }
     }
 
-    public class SignaturesCollection
+    public class SignaturesCollection : IndexedCollection<Signature>
     {
-        private readonly List<Signature> signatures = new List<Signature>();
-
-        internal void Add(Signature signature)
-        {
-            signatures.Add(signature);
-        }
-
-        public int Count { get { return signatures.Count; } }
-
-        public Signature this[int index] { get { return signatures[index]; } }
     }
 
     public interface Signature

@@ -160,42 +160,32 @@ namespace Microsoft.Office.Interop.InfoPath.SemiTrust
         }
     }
 
-    public class DataAdaptersCollection
+    /// <summary>Items by name; null for a name that has none.</summary>
+    public class NamedCollection<T> where T : class
     {
-        private readonly Dictionary<string, object> adapters = new Dictionary<string, object>();
+        private readonly Dictionary<string, T> items = new Dictionary<string, T>();
 
-        internal void Add(string name, object adapter)
+        internal void Add(string name, T item)
         {
-            adapters[name] = adapter;
+            items[name] = item;
         }
 
-        public object this[string name]
+        public T this[string name]
         {
             get
             {
-                object adapter;
-                return adapters.TryGetValue(name, out adapter) ? adapter : null;
+                T item;
+                return items.TryGetValue(name, out item) ? item : null;
             }
         }
     }
 
-    public class DataObjectsCollection
+    public class DataAdaptersCollection : NamedCollection<object>
     {
-        private readonly Dictionary<string, DataObject> dataObjects = new Dictionary<string, DataObject>();
+    }
 
-        internal void Add(string name, DataObject dataObject)
-        {
-            dataObjects[name] = dataObject;
-        }
-
-        public DataObject this[string name]
-        {
-            get
-            {
-                DataObject dataObject;
-                return dataObjects.TryGetValue(name, out dataObject) ? dataObject : null;
-            }
-        }
+    public class DataObjectsCollection : NamedCollection<DataObject>
+    {
     }
 
     /// <summary>A secondary data source: dfs:myFields with the query's input element under
