@@ -63,6 +63,11 @@ namespace Tests
             return File.ReadAllText(Path.Combine(Folder, path));
         }
 
+        protected bool Exists(string path)
+        {
+            return File.Exists(Path.Combine(Folder, path));
+        }
+
         protected void Write(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Folder, path)));
@@ -72,7 +77,7 @@ namespace Tests
         /// <summary>The site's history records, as "Operation/Role/IsAccept" for each.</summary>
         protected string[] History()
         {
-            if (!File.Exists(Path.Combine(Folder, "history.xml"))) return new string[0];
+            if (!Exists("history.xml")) return new string[0];
             return XElement.Load(Path.Combine(Folder, "history.xml")).Elements()
                 .Select(h => h.Element("Operation").Value + "/" + h.Element("Role").Value + "/" + h.Element("IsAccept").Value).ToArray();
         }

@@ -15,11 +15,6 @@ namespace Tests
     {
         private const string Field20 = "/*/ns1:ModifiedMessage/ns0:MT992/Field20";
 
-        private bool Exists(string path)
-        {
-            return File.Exists(Path.Combine(Folder, path));
-        }
-
         [Fact]
         public void OpensAnInboxMessageWithTheRoleOfItsInbox()
         {

@@ -1,5 +1,4 @@
 using System.Collections;
-using System.IO;
 using System.Linq;
 using Microsoft.Office.Interop.InfoPath.SemiTrust;
 using Xunit;
@@ -65,7 +64,7 @@ namespace Tests
             Assert.Equal(new[] { "Submit", "Submission Success" }, Captions);
             Assert.Contains("<SignatureValue>", Read("submitted/corr-u_Unparsed_BANK-jo.xml"));
             Assert.Equal("Submit/Unparsed/false", History().Last());
-            Assert.False(File.Exists(Path.Combine(Folder, UnparsedMessage)));
+            Assert.False(Exists(UnparsedMessage));
         }
 
         [Fact]
@@ -77,7 +76,7 @@ namespace Tests
 
             Assert.True(host.Submit());
             Assert.Equal(new[] { "Submit", "Warning" }, Captions);
-            Assert.False(File.Exists(Path.Combine(Folder, UnparsedMessage)));
+            Assert.False(Exists(UnparsedMessage));
         }
 
         [Fact]

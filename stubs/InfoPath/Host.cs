@@ -81,7 +81,6 @@ namespace Microsoft.Office.Interop.InfoPath.SemiTrust
             IXMLDOMNode node = XDocument.DOM.selectSingleNode(xpath);
             if (node == null) return false;
             node.text = value;
-            XDocument.SetDirty(true);
             return true;
         }
 

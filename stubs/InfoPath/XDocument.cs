@@ -113,16 +113,14 @@ namespace Microsoft.Office.Interop.InfoPath.SemiTrust
         /// <summary>The form object, which the task pane calls.</summary>
         public object Extension { get; internal set; }
 
-        public bool IsDirty { get; private set; }
-
         public IXMLDOMDocument CreateDOM()
         {
             return new DOMDocument();
         }
 
+        /// <summary>InfoPath asks to save a dirty form when it closes; the host never asks.</summary>
         public void SetDirty(bool dirty)
         {
-            IsDirty = dirty;
         }
 
         internal XmlDocument Document { get { return ((DOMDocument)DOM).Document; } }

@@ -134,18 +134,18 @@ namespace MrsrService
 
         private object Perform(string operation, Func<string, string> parameter)
         {
-            XElement settings = XElement.Load(Path.Combine(folder, "settings.xml"));
+            Func<XElement> settings = () => XElement.Load(Path.Combine(folder, "settings.xml"));
             switch (operation)
             {
                 case "GetUserName":
-                    return (string)settings.Element("UserName");
+                    return (string)settings().Element("UserName");
                 case "GetUnparsedInboxName":
-                    return (string)settings.Element("UnparsedInboxName");
+                    return (string)settings().Element("UnparsedInboxName");
                 case "GetRoleList":
-                    return settings.Elements("Role").Select(r => new XElement(Mrsr + "MrsrRole",
+                    return settings().Elements("Role").Select(r => new XElement(Mrsr + "MrsrRole",
                         new XElement(Mrsr + "Name", (string)r.Attribute("Name")), new XElement(Mrsr + "Capability", (string)r.Attribute("Capability"))));
                 case "GetLTIdentifierList":
-                    return settings.Elements("LTIdentifier").Select(i => new XElement(Mrsr + "string", i.Value));
+                    return settings().Elements("LTIdentifier").Select(i => new XElement(Mrsr + "string", i.Value));
                 case "GetCheckoutUserName":
                     string checkout = FilePath(new Uri(parameter("messagePath")).AbsolutePath) + ".checkout";
                     return File.Exists(checkout) ? File.ReadAllText(checkout).Trim() : string.Empty;
