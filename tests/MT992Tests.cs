@@ -209,6 +209,8 @@ namespace Tests
             Assert.Contains("<b>XML Validation Error:</b>", html);
             Assert.Contains("<td>T26: The field must not start or end with a slash", html);
             Assert.Contains("<td>CXL//1</td>", html);
+            Assert.Contains("<b>Conditional Rule Number:</b>", html);
+            Assert.DoesNotContain("::", html);
 
             host.Set("/*/ns1:ModifiedMessage/ns0:MT992/Field21", "PAY1");
             host.Set(Field20, "CXL1");

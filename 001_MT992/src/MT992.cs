@@ -1143,7 +1143,7 @@ namespace MT992
 			+ "<td><b>{15}</b></td>\r\n<td>{16}</td>\r\n"
 			+ "</tr>\r\n"
 			+ "<tr>\r\n"
-			+ "<td><b>{17}:</b></td>\r\n<td>{18}</td>\r\n"
+			+ "<td><b>{17}</b></td>\r\n<td>{18}</td>\r\n"
 			+ "</tr>\r\n"
 			+ "</table>\r\n"
 			+ "<p>\r\n";
