@@ -67,15 +67,20 @@ namespace Tests
             Assert.False(Exists(UnparsedMessage));
         }
 
-        [Fact]
-        public void AfterAnOrchestrationAbortTheFormClosesEvenWhenTheSubmitFails()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AfterAnOrchestrationAbortTheFormClosesAndDeletesTheInboxCopyOnce(bool submitFails)
         {
             WriteHistory("corr-u", "MRSRABORT", "timed out", true);
-            Write("submitted/corr-u_Unparsed_BANK-jo.xml", "taken");
+            if (submitFails)
+            {
+                Write("submitted/corr-u_Unparsed_BANK-jo.xml", "taken");
+            }
             FormHost host = OpenUnparsed(Uri(UnparsedMessage));
 
             Assert.True(host.Submit());
-            Assert.Equal(new[] { "Submit", "Warning" }, Captions);
+            Assert.Equal(submitFails ? new[] { "Submit", "Warning" } : new[] { "Submit", "Warning", "Submission Success" }, Captions);
             Assert.False(Exists(UnparsedMessage));
         }
 

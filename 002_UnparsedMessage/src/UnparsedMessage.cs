@@ -328,7 +328,11 @@ namespace UnparsedMessage
                     try
                     {
                         // Cannot wait until after the OnSubmitRequest event since InfoPath will not let us
-                        deleteMessageInBasInbox(xDocumentUri);
+                        // (on an abort submitMessage has already deleted it)
+                        if (!orchestrationAborted)
+                        {
+                            deleteMessageInBasInbox(xDocumentUri);
+                        }
                     
                         // Let the user know all went well
 					    MessageBox.Show(GetString.SuccessfulSubmit, GetString.SubmitTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
