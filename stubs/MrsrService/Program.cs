@@ -187,7 +187,7 @@ namespace MrsrService
 
         private static string DefaultValue(string field)
         {
-            return field.StartsWith("Is") ? "false" : string.Empty;
+            return field.StartsWith("Is") && !field.StartsWith("Issued") ? "false" : string.Empty;
         }
 
         private string FilePath(string urlPath)
