@@ -158,7 +158,11 @@ namespace Tests
             replaced.Set("/*/ns1:signatures1", string.Empty);
             replaced.Run("sign another comment");
             Assert.False(replaced.Submit());
-            Assert.Equal(new[] { "Error", "Error", "Error" }, Captions);
+
+            FormHost edited = OpenMT992(Uri(RepairMessage));
+            edited.Set("/*/ns1:signatures1/*/*[2]", "AAAA");
+            Assert.False(edited.Submit());
+            Assert.Equal(new[] { "Error", "Error", "Error", "Error" }, Captions);
         }
 
         [Fact]

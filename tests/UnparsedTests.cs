@@ -67,6 +67,20 @@ namespace Tests
             Assert.False(Exists(UnparsedMessage));
         }
 
+        [Fact]
+        public void ASignatureEditedSinceOpeningStopsTheSubmit()
+        {
+            FormHost signer = OpenUnparsed(Uri(UnparsedMessage));
+            signer.Run("sign");
+            signer.Save(null);
+            FormHost host = OpenUnparsed(Uri(UnparsedMessage));
+            host.Set("/*/ns1:signatures1/*/*[2]", "AAAA");
+
+            Assert.False(host.Submit());
+            Assert.Equal(new[] { "Error" }, Captions);
+            Assert.False(Exists("submitted/corr-u_Unparsed_BANK-jo.xml"));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

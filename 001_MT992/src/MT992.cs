@@ -778,7 +778,7 @@ namespace MT992
                 IXMLDOMNodeList nodes = signatures1Node.selectNodes("*");
                 foreach (IXMLDOMNode node in nodes)
                 {
-                    signatures.Add(node);
+                    signatures.Add(node.xml);
                 }
             }
 
@@ -802,9 +802,9 @@ namespace MT992
             int ndx = 0;
             // Only the cached signatures are compared, by position and by exact XML, so the one
             // new trailing signature allowed above is never compared.
-            foreach (IXMLDOMNode node in signatures)
+            foreach (string nodeXml in signatures)
             {
-                if (nodes[ndx++].xml != node.xml)
+                if (nodes[ndx++].xml != nodeXml)
                 {
                     MessageBox.Show(GetString.SignaturesModifiedError, GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return true;

@@ -154,7 +154,7 @@ namespace UnparsedMessage
         private string xDocumentUri;
         private string xSolutionUri;
         /// <summary>
-        /// Holds the signature child nodes of ns1:signatures1 as they were at load.
+        /// Holds the xml of the signature child nodes of ns1:signatures1 as they were at load.
         /// signaturesModified compares against this list by position.
         /// </summary>
         private ArrayList signatures;
@@ -874,8 +874,8 @@ namespace UnparsedMessage
         }
 
         /// <summary>
-        /// Keeps references to the element children at load, in document order. Comparison later
-        /// uses their xml strings.
+        /// Keeps the xml strings of the element children at load, in document order, so that an
+        /// edit made in place later is seen.
         /// </summary>
         private ArrayList cacheSignatures(IXMLDOMNode signatures1Node)
         {
@@ -885,7 +885,7 @@ namespace UnparsedMessage
                 IXMLDOMNodeList nodeList = signatures1Node.selectNodes("*");
                 foreach (IXMLDOMNode node in nodeList)
                 {
-                    arrayList.Add(node);
+                    arrayList.Add(node.xml);
                 }
             }
             return arrayList;
@@ -907,10 +907,10 @@ namespace UnparsedMessage
             }
 
             int i = 0;
-            foreach (IXMLDOMNode n in signatures)
+            foreach (string n in signatures)
             {
                 IXMLDOMNode m = signatures2List[i++];
-                if (m.xml != n.xml)
+                if (m.xml != n)
                 {
                     MessageBox.Show(GetString.SignaturesModifiedError,
                         GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
