@@ -101,10 +101,17 @@ namespace Tests
         {
             FormHost host = OpenMT992(Uri(RepairMessage));
             host.Set(Field20, "CXL1");
+            WebServiceAdapter2 validator = (WebServiceAdapter2)host.XDocument.DataAdapters["ValidateMessage"];
+            string operation = validator.Operation;
+            validator.Operation = Regex.Replace(operation, "serviceUrl=\"[^\"]*\"", "serviceUrl=\"http://127.0.0.1:" + FreePort() + "/\"");
+            Assert.False(host.Submit());
+            Assert.Equal(0, host.XDocument.SignedDataBlocks[0].Signatures.Count);
+            Assert.Equal("<SWIFT_ERROR><ParseError>stored</ParseError></SWIFT_ERROR>", host.Run("errors"));
 
+            validator.Operation = operation;
             Assert.True(host.Submit());
 
-            Assert.Equal(new[] { "Submit", "Submission Success" }, Captions);
+            Assert.Equal(new[] { "Submit", "Error", "Submit", "Submission Success" }, Captions);
             Assert.Single(Regex.Matches(Read("submitted/corr-1_Repair_BANK-jo.xml"), "<SignatureValue>"));
             Assert.Equal(new[] { "Open/Repair/false", "Submit/Repair/true" }, History());
             Assert.Contains("<IssuedTo>Jo Bloggs</IssuedTo>", Read("history.xml"));

@@ -308,11 +308,17 @@ namespace MT992
                     this.submitErrors = string.Empty;
                     this.submitErrors = callValidateMessage();
                     // callValidateMessage returns text from the service, or a fixed error string
-                    // when the call fails. Only text containing "<SWIFT_ERROR>" is treated as a
-                    // failed validation; any other text lets the submit go ahead.
+                    // when the call fails. Text containing "<SWIFT_ERROR>" is a failed validation,
+                    // any other text a failed call; only an empty result lets the submit go ahead.
                     if (this.submitErrors.IndexOf("<SWIFT_ERROR>") >= 0)
                     {
                         MessageBox.Show(GetString.BreErrorOnSubmitError, GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        proceed = false;
+                    }
+                    else if (this.submitErrors.Length > 0)
+                    {
+                        MessageBox.Show(this.submitErrors, GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        this.submitErrors = string.Empty;
                         proceed = false;
                     }
                     else
