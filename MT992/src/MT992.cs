@@ -67,7 +67,7 @@ namespace MT992
         {
             Trace.WriteLine("enter::OnLoad");
 
-            xSolutionUri = ((Solution)xDocument.Solution).URI;
+            xSolutionUri = xDocument.Solution.URI;
             xDocumentUri = xDocument.URI;
 
             serverName = getServerName(xSolutionUri);
@@ -502,12 +502,12 @@ namespace MT992
             string message = string.Empty;
             // This reads the last signature in the first signed data block. When there are no
             // signatures, issuer, subject and comment are sent empty.
-            SignedDataBlock dataBlock = (SignedDataBlock)xDocument.SignedDataBlocks[0];
+            SignedDataBlock dataBlock = xDocument.SignedDataBlocks[0];
             int length = dataBlock.Signatures.Count;
             if (length > 0)
             {
                 int ndx = length-1;
-                SignatureObject signature = (SignatureObject)dataBlock.Signatures[ndx];
+                Signature signature = dataBlock.Signatures[ndx];
                 issuedTo = signature.Certificate.IssuedTo;
                 issuedBy = signature.Certificate.IssuedBy;
                 message = signature.Comment;
@@ -863,7 +863,7 @@ namespace MT992
 
         private bool signDocument(int signatureCount)
         {
-            SignedDataBlock dataBlock = (SignedDataBlock)xDocument.SignedDataBlocks[0];
+            SignedDataBlock dataBlock = xDocument.SignedDataBlocks[0];
 
             // Exactly one new signature is needed: with 2 signatures at open, 3 are expected. If
             // the form was not signed yet, the signing dialog is shown once and the count is
@@ -885,7 +885,7 @@ namespace MT992
             int ndx = dataBlock.Signatures.Count - 1;
             if (ndx >= 0)
             {
-                Signature signature = (Signature)dataBlock.Signatures[ndx];
+                Signature signature = dataBlock.Signatures[ndx];
                 if (signature.Certificate.Status != XdCertificateStatus.xdCertificateStatusValid)
                 {
                     MessageBox.Show(GetString.CertificateError, GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -980,7 +980,7 @@ namespace MT992
         {
             // The operation XML is parsed into a separate DOM so that the serviceUrl attribute can
             // be edited and written back as a whole; this runs every time an adapter is fetched.
-            IXMLDOMDocument2 adapterDom = ((Microsoft.Office.Interop.InfoPath.SemiTrust._XDocument2)this.xDocument).CreateDOM() as IXMLDOMDocument2;
+            IXMLDOMDocument2 adapterDom = this.xDocument.CreateDOM() as IXMLDOMDocument2;
             if (adapterDom == null)
             {
                 MessageBox.Show(GetString.DomCreateError, GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1036,7 +1036,7 @@ namespace MT992
 
         private IXMLDOMDocument2 getResponseDom(WebServiceAdapter2 webServiceAdapter, string selectionNamespace)
         {
-            IXMLDOMDocument2 responseDom = ((Microsoft.Office.Interop.InfoPath.SemiTrust._XDocument2)this.xDocument).CreateDOM() as IXMLDOMDocument2;
+            IXMLDOMDocument2 responseDom = this.xDocument.CreateDOM() as IXMLDOMDocument2;
             if (responseDom == null)
             {
                 MessageBox.Show(GetString.DomCreateError, GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1266,7 +1266,7 @@ namespace MT992
 
         public string AuthenticateSignatures()
         {
-            SignedDataBlock dataBlock = (SignedDataBlock)xDocument.SignedDataBlocks[0];
+            SignedDataBlock dataBlock = xDocument.SignedDataBlocks[0];
             if (dataBlock.Signatures.Count == 0)
             {
                 return GetString.NoSignaturesToAuthenticate;
@@ -1282,7 +1282,7 @@ namespace MT992
             // validation errors, BRE errors. Any other result string is returned unchanged.
             if (result.IndexOf("<SWIFT_ERROR>") >= 0)
             {
-                IXMLDOMDocument2 errorDom = ((Microsoft.Office.Interop.InfoPath.SemiTrust._XDocument2)this.xDocument).CreateDOM() as IXMLDOMDocument2;
+                IXMLDOMDocument2 errorDom = this.xDocument.CreateDOM() as IXMLDOMDocument2;
                 if (errorDom == null)
                 {
                     return GetString.DomCreateError;

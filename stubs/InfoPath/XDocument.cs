@@ -59,12 +59,7 @@ namespace Microsoft.Office.Interop.InfoPath.SemiTrust
         public string URI { get; internal set; }
     }
 
-    public interface _XDocument2
-    {
-        IXMLDOMDocument CreateDOM();
-    }
-
-    public class XDocument : _XDocument2
+    public class XDocument
     {
         internal readonly Application Application;
 
