@@ -954,16 +954,16 @@ namespace MT992
             // first match wins.
             if (tokens.Length > 7 )
             {
-                // Only tokens1[0] and tokens1[1] are used, so with "A_B_C" the department is "A",
-                // the role is "B" and "C" is dropped.
-                string[] tokens1 = tokens[tokens.Length - 3].Split('_');
-                if (tokens1.Length > 1)
+                // Only departmentAndRole[0] and departmentAndRole[1] are used, so with "A_B_C" the
+                // department is "A", the role is "B" and "C" is dropped.
+                string[] departmentAndRole = tokens[tokens.Length - 3].Split('_');
+                if (departmentAndRole.Length > 1)
                 {
                     for (int ndx = 0; ndx < roles.Length; ndx++)
                     {
-                        if (tokens1[1].ToLower(CultureInfo.InvariantCulture) == roles[ndx].Name.ToLower(CultureInfo.InvariantCulture))
+                        if (departmentAndRole[1].ToLower(CultureInfo.InvariantCulture) == roles[ndx].Name.ToLower(CultureInfo.InvariantCulture))
                         {
-                            this.department = tokens1[0];
+                            this.department = departmentAndRole[0];
                             this.roleCapability = roles[ndx].Capability;
                             return roles[ndx].Name;
                         }
