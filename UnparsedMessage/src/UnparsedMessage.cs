@@ -259,7 +259,6 @@ namespace UnparsedMessage
 			    && xDocumentUri.ToLower(CultureInfo.InvariantCulture).IndexOf("/" + unparsedInboxName.ToLower(CultureInfo.InvariantCulture) + "/") > 0
                 && xDocumentUri.ToLower(CultureInfo.InvariantCulture).StartsWith("http"))
             {
-				string[] fileParts = uriParts[uriParts.Length - 3].Split('_');
 				roleCapability = BuiltInRole.Unparsed;
 				currentRole = BuiltInRole.Unparsed;
 			}
@@ -897,9 +896,9 @@ namespace UnparsedMessage
         /// </summary>
         private bool signaturesModified(IXMLDOMNode signatures1Node, ArrayList signatures)
         {
-            IXMLDOMNodeList signatures2List = signatures1Node.selectNodes("*");
-            if (signatures.Count != signatures2List.length
-                && signatures.Count + 1 != signatures2List.length)
+            IXMLDOMNodeList nodeList = signatures1Node.selectNodes("*");
+            if (signatures.Count != nodeList.length
+                && signatures.Count + 1 != nodeList.length)
             {
                 MessageBox.Show(GetString.SignaturesAddedRemovedError, 
                     GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -907,10 +906,10 @@ namespace UnparsedMessage
             }
 
             int i = 0;
-            foreach (string n in signatures)
+            foreach (string nodeXml in signatures)
             {
-                IXMLDOMNode m = signatures2List[i++];
-                if (m.xml != n)
+                IXMLDOMNode m = nodeList[i++];
+                if (m.xml != nodeXml)
                 {
                     MessageBox.Show(GetString.SignaturesModifiedError,
                         GetString.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
